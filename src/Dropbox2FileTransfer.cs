@@ -9,6 +9,12 @@ namespace SyncDotNet {
     using System.Windows.Forms;
 
     /// <summary>
+    /// Shows the login page at tokenUrl and returns the address that the login ended on, or null
+    /// when the user closed the prompt.
+    /// </summary>
+    public delegate string Dropbox2LoginPrompt(string tokenUrl, string callbackUrl);
+
+    /// <summary>
     /// <para>This class provides a programming interface for working with Dropbox cloud storage.</para>
     /// <para>It contains all the low-level functionality needed to perform cloud wallet syncing with Dropbox.</para>
     /// <para>This class is preparation for syncing with Dropbox, and requires additional code written in eWallet to
