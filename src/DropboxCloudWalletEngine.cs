@@ -1,5 +1,4 @@
 namespace SyncDotNet {
-    using System;
 
     public partial class DropboxCloudWallet {
         /// <summary>

@@ -1,5 +1,4 @@
 namespace SyncDotNet {
-    using System;
     using cloudwalletdotnet;
 
     public delegate string GetPasswordDelegate(string walletName);

@@ -7,7 +7,6 @@ namespace DropboxStub {
     using System.IO;
     using System.Linq;
     using System.Security.Cryptography;
-    using System.Text;
     using Dropbox2Wrapper;
 
     /// <summary>
