@@ -87,6 +87,17 @@ namespace SyncDotNet {
             }
 
             try {
+                // Stored credentials that Dropbox still accepts are used without showing the prompt.
+                if (!String.IsNullOrEmpty(userToken)) {
+                    try {
+                        accounInfo = dropboxClient.AccountInfo();
+                        userLogin = dropboxClient.GetAccessToken();
+                        error = ERROR_NONE;
+                        return new Dropbox2AccountInfo(accounInfo.uid, accounInfo.accountId, accounInfo.display_name, userLogin.Token, userLogin.Secret);
+                    } catch (DropboxUnauthorizedException) {
+                    }
+                }
+
                 // On a new client we have to get the tokenUrl and open it in a webview.
                 tokenUrl = dropboxClient.GetTokenAndBuildUrl(dropboxLoginCallbackUrl);
                 // A null result means the user closed the prompt; anything else is handed to the

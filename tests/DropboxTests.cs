@@ -19,6 +19,14 @@ namespace SyncDotNet.Tests {
             Assert.Contains("&account_id=" + Uri.EscapeDataString(info.AccountId) + "&", endedOn);
             Assert.Equal("Ann Example", info.DisplayName);
             Assert.NotEqual(account.Token, info.Token);
+
+            // Stored credentials that still work skip the prompt; stale ones bring it up.
+            Dropbox2AccountInfo stored = new Dropbox2FileTransfer().VerifyLoginInfo(info.Token, info.Secret, (tokenUrl, callbackUrl) => null, ref error);
+            Assert.Equal(0, error);
+            Assert.Equal(info.Token, stored.Token);
+            Assert.Equal(info.Uid, stored.Uid);
+            Assert.Null(new Dropbox2FileTransfer().VerifyLoginInfo("stale", info.Secret, (tokenUrl, callbackUrl) => null, ref error));
+            Assert.Equal(1, error);
         }
 
         [Fact]
