@@ -181,6 +181,7 @@ namespace SyncDotNet {
                 }
                 if (masterPipeMutex != null) {
                     masterPipeMutex.ReleaseMutex();
+                    masterPipeMutex.Close();
                 }
             }
             return true;
