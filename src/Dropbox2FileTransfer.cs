@@ -74,9 +74,9 @@ namespace SyncDotNet {
             string loginResult = null;
             DropboxLoginResult loginStatus;
             UserLogin userLogin = null;
-            AccountInfo accounInfo = null;
+            AccountInfo accountInfo = null;
 
-            Dropbox2AccountInfo metaDataInfo = null;
+            Dropbox2AccountInfo dropbox2AccountInfo = null;
 
             // A local client that shadows the static one, so a login never replaces the shared
             // client used by the other calls.
@@ -90,10 +90,10 @@ namespace SyncDotNet {
                 // Stored credentials that Dropbox still accepts are used without showing the prompt.
                 if (!String.IsNullOrEmpty(userToken)) {
                     try {
-                        accounInfo = dropboxClient.AccountInfo();
+                        accountInfo = dropboxClient.AccountInfo();
                         userLogin = dropboxClient.GetAccessToken();
                         error = ERROR_NONE;
-                        return new Dropbox2AccountInfo(accounInfo.uid, accounInfo.accountId, accounInfo.display_name, userLogin.Token, userLogin.Secret);
+                        return new Dropbox2AccountInfo(accountInfo.uid, accountInfo.accountId, accountInfo.display_name, userLogin.Token, userLogin.Secret);
                     } catch (DropboxUnauthorizedException) {
                     }
                 }
@@ -118,17 +118,17 @@ namespace SyncDotNet {
                 }
 
                 userLogin = dropboxClient.GetAccessToken();
-                accounInfo = dropboxClient.AccountInfo();
+                accountInfo = dropboxClient.AccountInfo();
                 // The token and secret come from the completed login, not from the arguments, so a
                 // new connection may pass null for both.
-                metaDataInfo = new Dropbox2AccountInfo(accounInfo.uid, accounInfo.accountId, accounInfo.display_name, userLogin.Token, userLogin.Secret);
+                dropbox2AccountInfo = new Dropbox2AccountInfo(accountInfo.uid, accountInfo.accountId, accountInfo.display_name, userLogin.Token, userLogin.Secret);
             } catch (DropboxException) {
                 error = ERROR_DROPBOX_SESSION;
                 return null;
             }
 
             error = ERROR_NONE;
-            return metaDataInfo;
+            return dropbox2AccountInfo;
         }
 
 

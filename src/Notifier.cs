@@ -39,7 +39,7 @@ namespace SyncDotNet {
         private volatile bool shuttingDown = false;
         private Mutex masterPipeMutex;
         private Thread pipeMonitorThread;
-        private Mutex processMutxex;
+        private Mutex processMutex;
         private EventHandler<SyncStartingEventArgs> OnSyncStartingHandlers;
         private EventHandler OnSyncEndedHandlers;
 
@@ -47,7 +47,7 @@ namespace SyncDotNet {
             shuttingDown = false;
             // We have a lot of freedom in naming this process specific mutex, but it must
             // start with "Local\" in order to be accessible from outside the .NET space.
-            processMutxex = new Mutex(false, MutexNameForProcessId(Process.GetCurrentProcess().Id));
+            processMutex = new Mutex(false, MutexNameForProcessId(Process.GetCurrentProcess().Id));
             // The same name is opened by NotifyProcessAboutSyncStatus, so senders in every process
             // take turns on the notification pipes.
             masterPipeMutex = new Mutex(false, notificationPipeName);

@@ -28,7 +28,7 @@ namespace SyncDotNet {
             }
             pipeMonitorThread.Join();
             pipeMonitorThread = null;
-            processMutxex.Close();
+            processMutex.Close();
             masterPipeMutex.Close();
         }
     }
