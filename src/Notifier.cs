@@ -114,7 +114,7 @@ namespace SyncDotNet {
         /// <param name="status">Notification status.</param>
         /// <returns>True if the notify attempt occurred with no errors.</returns>
         internal static bool NotifyProcessAboutSyncStatus(string processName, Notification status) {
-            NamedPipeClientStream buffer = null;
+            NamedPipeClientStream clientPipe = null;
             StreamWriter sw;
 
             Mutex masterPipeMutex = new Mutex(false, notificationPipeName);
@@ -130,30 +130,30 @@ namespace SyncDotNet {
                     if (p.ProcessName == processName) {
 
                         // Check for a process specific mutex. Make sure the process is still running.
-                        bool runCheck = true;
-                        // If runCheck comes back true, the mutex was just created, so no listener
+                        bool createdNew = true;
+                        // If createdNew comes back true, the mutex was just created, so no listener
                         // owns that pid's name, and the process is skipped.
-                        Mutex m = new Mutex(false, MutexNameForProcessId(p.Id), out runCheck);
+                        Mutex m = new Mutex(false, MutexNameForProcessId(p.Id), out createdNew);
                         m.Close();
-                        if (runCheck) {
+                        if (createdNew) {
                             continue;
                         }
 
                         // Connect to the notification pipe.
-                        buffer = new NamedPipeClientStream(NotificationPipeForProcessId(p.Id));
+                        clientPipe = new NamedPipeClientStream(NotificationPipeForProcessId(p.Id));
 
                         // Timeout after 5 seconds.
-                        buffer.Connect(5000);
+                        clientPipe.Connect(5000);
                         if (status == Notification.SyncStarting) {
 
                             // Write that we're syncing.
-                            sw = new StreamWriter(buffer);
+                            sw = new StreamWriter(clientPipe);
                             sw.WriteLine("STARTING");
                             sw.Flush();
 
                             // Check if client is ready. Default is ready.
                             // This will block until the client gives a positive response.
-                            string response = (new StreamReader(buffer).ReadLine());
+                            string response = (new StreamReader(clientPipe).ReadLine());
                             if (response != "READY") {
                                 // The first client that does not reply "READY" stops the loop and
                                 // returns false; processes later in the list never hear
@@ -164,7 +164,7 @@ namespace SyncDotNet {
                         } else {
 
                             // Write that we're done syncing.
-                            sw = new StreamWriter(buffer);
+                            sw = new StreamWriter(clientPipe);
                             sw.WriteLine("ENDED");
                             sw.Flush();
 
@@ -172,12 +172,12 @@ namespace SyncDotNet {
 
                         // This closes only the current pipe; the variable still refers to it, so
                         // the finally closes it a second time.
-                        buffer.Close();
+                        clientPipe.Close();
                     }
                 }
             } finally {
-                if (buffer != null) {
-                    buffer.Close();
+                if (clientPipe != null) {
+                    clientPipe.Close();
                 }
                 if (masterPipeMutex != null) {
                     masterPipeMutex.ReleaseMutex();
