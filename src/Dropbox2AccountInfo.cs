@@ -1,6 +1,5 @@
 namespace SyncDotNet {
     using System;
-    using System.Linq;
 
     /// <summary>
     /// Object returned by the VerifyLoginInfo() method of Dropbox2FileTransfer.

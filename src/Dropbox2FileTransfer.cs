@@ -1,11 +1,9 @@
 namespace SyncDotNet {
     using System;
     using System.Collections.Generic;
-    using System.Linq;
     using System.Text;
     using Dropbox2Wrapper;
     using System.IO;
-    using System.Security.Cryptography;
     using System.Windows.Forms;
 
     /// <summary>
@@ -32,7 +30,7 @@ namespace SyncDotNet {
         /// <summary>
         /// Client shared by all operations that work with an existing session.
         /// </summary>
-        private static Dropbox2Wrapper.Dropbox2Client dropboxClient;
+        private static Dropbox2Client dropboxClient;
 
         /// <summary>
         /// Url used by the LoginPrompt if it needs to authenticate this application to connect
@@ -68,7 +66,7 @@ namespace SyncDotNet {
         /// <param name="error">Returns error information.</param>
         /// <returns>null if error is not zero. Otherwise a non-null object.</returns>
         public Dropbox2AccountInfo VerifyLoginInfo(string userToken, string userSecret, Dropbox2LoginPrompt dropboxLoginPrompt, ref int error) {
-            Dropbox2Wrapper.Dropbox2Client dropboxClient = null;
+            Dropbox2Client dropboxClient = null;
 
             string tokenUrl = null;
             string loginResult = null;
@@ -168,7 +166,7 @@ namespace SyncDotNet {
                     }
                 }
 
-                error = Dropbox2FileTransfer.ERROR_NONE;
+                error = ERROR_NONE;
                 return cloudWalletNames;
 
             } catch (DropboxUnauthorizedException) {

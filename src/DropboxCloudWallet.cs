@@ -1,6 +1,5 @@
 namespace SyncDotNet {
     using System;
-    using System.Linq;
     using cloudwalletdotnet;
 
     /// <summary>
@@ -16,7 +15,7 @@ namespace SyncDotNet {
         /// <summary>
         /// Opened and released by OpenCloudWallet and ReleaseCloudWallet, and released on Dispose.
         /// </summary>
-        private cloudwalletdotnet.CloudWalletHandle cloudWalletHandle;
+        private CloudWalletHandle cloudWalletHandle;
         /// <summary>Create a Dropbox Cloud Wallet.
         /// <para>The cloud wallet does not need to exist in the users Dropbox directory.</para>
         /// <para>Current directory, blocksize, and cache are defaults.</para>
@@ -49,7 +48,7 @@ namespace SyncDotNet {
             if (!SelectDropboxClient()) {
                 throw new Exception("Can't create Dropbox interface.");
             }
-            return !cloudwalletdotnet.Methods.cloudwallet_has_no_password(cloudWalletHandle);
+            return !Methods.cloudwallet_has_no_password(cloudWalletHandle);
         }
 
         /// <summary>
@@ -59,7 +58,7 @@ namespace SyncDotNet {
         public void RemoveDeviceId(bool upload) {
             // This id is global to the process rather than per wallet; zero means this device
             // holds no such id, so there is nothing to unlink.
-            ulong deviceId = cloudwalletdotnet.Methods.get_no_password_device_id();
+            ulong deviceId = Methods.get_no_password_device_id();
 
             // We don't do anything if there is no device id.
             if (deviceId == 0) {
@@ -76,8 +75,8 @@ namespace SyncDotNet {
 
             // An upload happens only when the removal returns 0 and the availability check also
             // returns 0; otherwise the call returns quietly with nothing uploaded.
-            if (0 == cloudwalletdotnet.Methods.cloudwallet_remove_device_id(cloudWalletHandle, deviceId)
-                && 0 == cloudwalletdotnet.Methods.cloudwallet_device_id_is_available(cloudWalletHandle)) {
+            if (0 == Methods.cloudwallet_remove_device_id(cloudWalletHandle, deviceId)
+                && 0 == Methods.cloudwallet_device_id_is_available(cloudWalletHandle)) {
                 if (upload) {
                     if (!UpdateCloudWallet()) {
                         throw new Exception("Can't unlink device from cloud wallet.");

@@ -1,4 +1,5 @@
 namespace SyncDotNet {
+    using cloudwalletdotnet;
 
     public partial class DropboxCloudWallet {
         /// <summary>
@@ -14,7 +15,7 @@ namespace SyncDotNet {
             if (error != 0) {
                 return false;
             }
-            cloudWalletHandle = cloudwalletdotnet.Methods.cloudwallet_open(cloudWalletName, cloudWalletRevision);
+            cloudWalletHandle = Methods.cloudwallet_open(cloudWalletName, cloudWalletRevision);
             return true;
         }
 
@@ -22,19 +23,19 @@ namespace SyncDotNet {
         /// Hands the handle this wallet's Dropbox account, which reads the cloud wallet.
         /// </summary>
         private bool SelectDropboxClient() {
-            return 0 == cloudwalletdotnet.Methods.cloudwallet_select_dropbox(cloudWalletHandle, dropboxUid, token, secret);
+            return 0 == Methods.cloudwallet_select_dropbox(cloudWalletHandle, dropboxUid, token, secret);
         }
 
         /// <summary>
         /// Uploads the handle's wallet; false when the cloud wallet has changed since it was read.
         /// </summary>
         private bool UpdateCloudWallet() {
-            return 0 == cloudwalletdotnet.Methods.cloudwallet_update(cloudWalletHandle);
+            return 0 == Methods.cloudwallet_update(cloudWalletHandle);
         }
 
         private void ReleaseCloudWallet() {
             if (cloudWalletHandle != null) {
-                cloudwalletdotnet.Methods.cloudwallet_release(cloudWalletHandle);
+                Methods.cloudwallet_release(cloudWalletHandle);
                 cloudWalletHandle = null;
             }
         }

@@ -1,11 +1,6 @@
 namespace SyncDotNet {
     using System;
-    using soc = System.Runtime.InteropServices;
-    using System.IO.Pipes;
     using System.Runtime.InteropServices;
-    using System.Security.Cryptography;
-    using System.Security.Principal;
-    using System.Runtime.ExceptionServices;
 
     /// <summary>
     /// Sync interface
@@ -44,12 +39,12 @@ namespace SyncDotNet {
         }
 
         // Handles retained in statics so the pinned values and delegates are not collected while native code uses them.
-        static System.Runtime.InteropServices.GCHandle nameHandle = new System.Runtime.InteropServices.GCHandle();
-        static System.Runtime.InteropServices.GCHandle pinHandle = new System.Runtime.InteropServices.GCHandle();
-        static System.Runtime.InteropServices.GCHandle pobHandle = new System.Runtime.InteropServices.GCHandle();
-        static System.Runtime.InteropServices.GCHandle pahHandle = new System.Runtime.InteropServices.GCHandle();
-        static System.Runtime.InteropServices.GCHandle doesCloudWalletExistHandle = new System.Runtime.InteropServices.GCHandle();
-        static System.Runtime.InteropServices.GCHandle sendHandle = new System.Runtime.InteropServices.GCHandle();
+        static GCHandle nameHandle = new GCHandle();
+        static GCHandle pinHandle = new GCHandle();
+        static GCHandle pobHandle = new GCHandle();
+        static GCHandle pahHandle = new GCHandle();
+        static GCHandle doesCloudWalletExistHandle = new GCHandle();
+        static GCHandle sendHandle = new GCHandle();
 
         /// <summary>
         /// <para>Syncs all targets supplied, reporting through the supplied callbacks.</para>

@@ -1,4 +1,5 @@
 namespace SyncDotNet {
+    using System.Runtime.InteropServices;
     using cloudwalletdotnet;
 
     public delegate string GetPasswordDelegate(string walletName);
@@ -49,7 +50,7 @@ namespace SyncDotNet {
                 return;
             }
             var doesCloudWalletExist = new DoesCloudWalletExistCallback(Dropbox2FileTransfer.DoesCloudWalletExist);
-            doesCloudWalletExistHandle = System.Runtime.InteropServices.GCHandle.Alloc(doesCloudWalletExist);
+            doesCloudWalletExistHandle = GCHandle.Alloc(doesCloudWalletExist);
             Methods.set_dropbox_callbacks(doesCloudWalletExist, Dropbox2FileTransfer.GetUserTokenAndAccountId, Dropbox2FileTransfer.GetCloudWalletRevision);
             initialized = true;
         }

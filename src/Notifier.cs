@@ -1,6 +1,5 @@
 namespace SyncDotNet {
     using System;
-    using System.Linq;
     using System.Diagnostics;
     using System.IO.Pipes;
     using System.Threading;
@@ -153,7 +152,7 @@ namespace SyncDotNet {
 
                             // Check if client is ready. Default is ready.
                             // This will block until the client gives a positive response.
-                            string response = (new StreamReader(clientPipe).ReadLine());
+                            string response = new StreamReader(clientPipe).ReadLine();
                             if (response != "READY") {
                                 // The first client that does not reply "READY" stops the loop and
                                 // returns false; processes later in the list never hear
